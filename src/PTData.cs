@@ -469,7 +469,7 @@ namespace PTExcelExport
         {
             try
             {
-                Process.Start(fileName);
+                Process.Start(new ProcessStartInfo(fileName) { UseShellExecute = true });
             }
             catch (System.Exception exp)
             {

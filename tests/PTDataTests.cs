@@ -3,6 +3,7 @@ using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using System;
 using System.IO;
+using System.Runtime.Versioning;
 using System.Threading;
 using Xunit;
 
@@ -144,6 +145,7 @@ namespace PTExcelExport.Tests
         }
 
         [Fact]
+        [UnsupportedOSPlatform("windows")]
         public void OpensSavedWorkbookThroughTheSystem()
         {
             // The PATH holds only this folder: first with no opener (xdg-open and the like), then with one that notes what it opens.

@@ -1,4 +1,3 @@
-using PTExcelExport;
 using System;
 using System.IO;
 
